@@ -16,6 +16,7 @@ namespace Updater
 
     public const string UwpProcessName = "lpwinmetro";
     public const string EnableSideload = "EnableSideload";
+    public const string UpgradeCode = "{5cd146e8-4d50-4247-aa0e-5dbfe0b2660c}";
 
     private const uint CREATE_NEW_CONSOLE = 0x00000010;
     private const uint NORMAL_PRIORITY_CLASS = 0x00000020;
@@ -40,9 +41,25 @@ namespace Updater
       }
     }
 
+    /// <summary>
+    /// When Internet Explorer runs in the updater's session, asks the user to close it and waits
+    /// until the dialog is closed.
+    /// </summary>
     public static void AskRestartOfNewComponents()
     {
-    
+      if (IsProcessRunningOnCurrentSession("iexplore"))
+      {
+        Log.Information("Internet Explorer is running, asking the user to close it.");
+        using (var closeIeWindow = new CloseIeWindow())
+        {
+          closeIeWindow.ShowDialog();
+        }
+        Log.Information("Close Internet Explorer dialog closed.");
+      }
+      else
+      {
+        Log.Information("Internet Explorer is not running, no restart needed.");
+      }
     }
 
     public static void CloseProcessCurrentUser(string processName)
@@ -152,7 +169,7 @@ namespace Updater
       {
         int iProductIndex = 0;
         uint ret = 0;
-        string lgWixUpgradeCode = "{5cd146e8-4d50-4247-aa0e-5dbfe0b2660c}";
+        string lgWixUpgradeCode = UpgradeCode;
 
         do
         {
