@@ -110,6 +110,12 @@ namespace Updater.Tests
 
       var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Updater.exe") + "\" " + arguments) { UseShellExecute = false };
       start.EnvironmentVariables["MONO_IOMAP"] = "all";
+      start.EnvironmentVariables["LD_LIBRARY_PATH"] = Path.Combine(Stubs, "win32");
+      // Debian's Mono maps kernel32.dll to the runtime itself, so its stand-in is preloaded there.
+      start.EnvironmentVariables["LD_PRELOAD"] = Path.Combine(Stubs, "win32", "libkernel32.so");
+      start.EnvironmentVariables["PATH"] = Stubs + ":" + Environment.GetEnvironmentVariable("PATH");
+      start.EnvironmentVariables["WINTRUST_CAFILE"] = Path.Combine(Folder, "certs", "trusted.pem");
+      start.EnvironmentVariables["MSI_INSTALLED_DIR"] = InstalledProducts;
       using (var updater = Process.Start(start))
       {
         Assert.True(updater.WaitForExit(60000), "Updater.exe did not end");
