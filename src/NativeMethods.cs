@@ -12,6 +12,9 @@ namespace Updater
     [DllImport("kernel32.dll")]
     public static extern int WTSGetActiveConsoleSessionId();
 
+    [DllImport("kernel32.dll", SetLastError = true)]
+    public static extern bool CloseHandle(IntPtr hObject);
+
     [DllImport("wtsapi32.dll", SetLastError = true)]
     public static extern bool WTSQueryUserToken(int sessionId, out IntPtr phToken);
 

@@ -49,12 +49,13 @@ namespace Updater
               // the check is deleted so the next run downloads it again.
               if (updateChecker.ValidateSignature())
               {
-                await updateChecker.ApplyUpdate();
+                if (await updateChecker.ApplyUpdate())
+                {
+                  Log.Information("Update finished, asking to restart programs if necessary.");
+                  UpdatePrerequisites.AskRestartOfNewComponents();
 
-                Log.Information("Update finished, asking to restart programs if necessary.");
-                UpdatePrerequisites.AskRestartOfNewComponents();
-
-                UpdatePrerequisites.NotifyUserToEnableSideload();
+                  UpdatePrerequisites.NotifyUserToEnableSideload();
+                }
               }
               else
               {

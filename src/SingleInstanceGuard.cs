@@ -16,10 +16,11 @@ namespace Updater
 
       try
       {
-        // Between this check and the creation below, two processes can both see no mutex.
-        if (!Mutex.TryOpenExisting(lockGuid, out mutex))
+        // Opening and creating are one step, so only one of two processes started together creates it.
+        bool createdNew;
+        mutex = new Mutex(false, lockGuid, out createdNew);
+        if (createdNew)
         {
-          mutex = new Mutex(false, lockGuid);
           await f().ConfigureAwait(false);
         }
       }

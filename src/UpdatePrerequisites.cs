@@ -121,9 +121,13 @@ namespace Updater
       if (!NativeMethods.CreateProcessAsUser(userToken, updaterLocation, commandLine, IntPtr.Zero, IntPtr.Zero, false, CREATE_NEW_CONSOLE | NORMAL_PRIORITY_CLASS, IntPtr.Zero, default(string), ref si, out pi))
       {	//https://msdn.microsoft.com/en-us/library/windows/desktop/ms682434(v=vs.85).aspx
         Log.Error("CreateProcessAsUser " + Marshal.GetLastWin32Error());
+        NativeMethods.CloseHandle(userToken);
         return;
       }
 
+      NativeMethods.CloseHandle(pi.hThread);
+      NativeMethods.CloseHandle(pi.hProcess);
+      NativeMethods.CloseHandle(userToken);
       Log.Information("New process SHOULD BE created: {0}", message);
     }
     private static Int32? GetActiveUserSessionId()

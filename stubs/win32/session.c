@@ -1,7 +1,8 @@
 /* Stand-in for the session calls of kernel32.dll, wtsapi32.dll and advapi32.dll (libkernel32.so,
    libwtsapi32.so and libadvapi32.so for Mono). An X display (DISPLAY set) stands for the active
    console session, session 1; CreateProcessAsUserW starts the command line's program under mono
-   in it, without waiting. */
+   in it, without waiting. The handles it returns are plain numbers, so CloseHandle has nothing to
+   release. */
 #include "win32.h"
 
 #define ERROR_NO_TOKEN 1008
@@ -44,5 +45,10 @@ int CreateProcessAsUserW(void *token, const WCHAR *applicationName, const WCHAR 
     return 0;
   processInformation->hProcess = processInformation->hThread = (void *)(intptr_t)child;
   processInformation->dwProcessId = processInformation->dwThreadId = child;
+  return 1;
+}
+
+int CloseHandle(void *handle)
+{
   return 1;
 }
