@@ -173,13 +173,12 @@ namespace Updater
       {
         int iProductIndex = 0;
         uint ret = 0;
-        string lgWixUpgradeCode = UpgradeCode;
 
         do
         {
           // A product code GUID with braces is 38 characters, plus one for the terminator.
           StringBuilder sbProductCode = new StringBuilder(39);
-          ret = NativeMethods.MsiEnumRelatedProducts(lgWixUpgradeCode, 0, iProductIndex, sbProductCode);
+          ret = NativeMethods.MsiEnumRelatedProducts(UpgradeCode, 0, iProductIndex, sbProductCode);
           if (ret == 0)
           {
             if (NativeMethods.MsiQueryFeatureState(sbProductCode.ToString(), featureName) == NativeMethods.INSTALLSTATE.INSTALLSTATE_LOCAL)
