@@ -99,7 +99,7 @@ namespace Updater
 			try
 			{
 				string jsonString = CreateJsonRequest();
-				using (var content = new StringContent(jsonString.ToString(), Encoding.UTF8, "application/json"))
+				using (var content = new StringContent(jsonString, Encoding.UTF8, "application/json"))
 				{
 					var client = await GetHttpClient().ConfigureAwait(false);
 					var result = await client.PostAsync(CheckerEndpoint, content).ConfigureAwait(false);

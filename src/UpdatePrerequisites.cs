@@ -118,7 +118,7 @@ namespace Updater
       // The first token of the command line must be the quoted executable path, so the message
       // arrives as args[0] in the new process.
       string commandLine = "\"" + updaterLocation + "\" " + message;
-      if (!NativeMethods.CreateProcessAsUser(userToken, updaterLocation, commandLine, IntPtr.Zero, IntPtr.Zero, false, CREATE_NEW_CONSOLE | NORMAL_PRIORITY_CLASS, IntPtr.Zero, default(string), ref si, out pi))
+      if (!NativeMethods.CreateProcessAsUser(userToken, updaterLocation, commandLine, IntPtr.Zero, IntPtr.Zero, false, CREATE_NEW_CONSOLE | NORMAL_PRIORITY_CLASS, IntPtr.Zero, null, ref si, out pi))
       {	//https://msdn.microsoft.com/en-us/library/windows/desktop/ms682434(v=vs.85).aspx
         Log.Error("CreateProcessAsUser " + Marshal.GetLastWin32Error());
         NativeMethods.CloseHandle(userToken);
